@@ -85,7 +85,16 @@ class Session : IDisposable
     {
         lock (Databases)
         {
-            return Databases.FirstOrDefault(d => string.Equals(d[0], name, StringComparison.OrdinalIgnoreCase));
+            int index = DatabaseIndex(name);
+            return index < 0 ? null : Databases[index];
+        }
+    }
+
+    static int DatabaseIndex(string name)
+    {
+        lock (Databases)
+        {
+            return Databases.FindIndex(d => string.Equals(d[0], name, StringComparison.OrdinalIgnoreCase));
         }
     }
 
@@ -225,11 +234,8 @@ class Session : IDisposable
         db.Open();
         db.CreateFunction<string, int?>("DB_ID", name =>
         {
-            lock (Databases)
-            {
-                int index = Databases.FindIndex(d => string.Equals(d[0], name, StringComparison.OrdinalIgnoreCase));
-                return index < 0 ? null : index + 1;
-            }
+            int index = DatabaseIndex(name);
+            return index < 0 ? null : index + 1;
         });
         using (var command = db.CreateCommand())
         {
@@ -515,46 +521,46 @@ class Session : IDisposable
 
     void WriteValue(char kind, object value)
     {
-        bool isNull = value is DBNull;
+        if (value is DBNull)
+        {
+            // NULL: a zero length for the fixed-size types, the all-ones length for PLP.
+            if (kind == 'N' || kind == 'X')
+            {
+                reply.Write(ulong.MaxValue);
+            }
+            else
+            {
+                reply.Write((byte)0);
+            }
+            return;
+        }
         switch (kind)
         {
             case 'I':
-                reply.Write((byte)(isNull ? 0 : 4));
-                if (!isNull)
-                {
-                    reply.Write(Convert.ToInt32(value, CultureInfo.InvariantCulture));
-                }
+                reply.Write((byte)4);
+                reply.Write(Convert.ToInt32(value, CultureInfo.InvariantCulture));
                 break;
             case 'B':
-                reply.Write((byte)(isNull ? 0 : 1));
-                if (!isNull)
-                {
-                    reply.Write(Convert.ToInt64(value, CultureInfo.InvariantCulture) != 0);
-                }
+                reply.Write((byte)1);
+                reply.Write(Convert.ToInt64(value, CultureInfo.InvariantCulture) != 0);
                 break;
             case 'D':
-                reply.Write((byte)(isNull ? 0 : 8));
-                if (!isNull)
-                {
-                    // Days since 1900-01-01, then three-hundredths of a second since midnight.
-                    DateTime time = DateTime.Parse(Convert.ToString(value, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
-                    reply.Write((int)(time.Date - new DateTime(1900, 1, 1)).TotalDays);
-                    reply.Write((uint)(time.TimeOfDay.Ticks * 300 / TimeSpan.TicksPerSecond));
-                }
+                // Days since 1900-01-01, then three-hundredths of a second since midnight.
+                DateTime time = DateTime.Parse(Convert.ToString(value, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+                reply.Write((byte)8);
+                reply.Write((int)(time.Date - new DateTime(1900, 1, 1)).TotalDays);
+                reply.Write((uint)(time.TimeOfDay.Ticks * 300 / TimeSpan.TicksPerSecond));
                 break;
             default:
-                byte[] bytes = isNull ? null : value as byte[] ?? Encoding.Unicode.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
+                byte[] bytes = value as byte[] ?? Encoding.Unicode.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
                 // PLP: the total length, one chunk, and the terminating empty chunk.
-                reply.Write(isNull ? ulong.MaxValue : (ulong)bytes.Length);
-                if (!isNull)
+                reply.Write((ulong)bytes.Length);
+                if (bytes.Length > 0)
                 {
-                    if (bytes.Length > 0)
-                    {
-                        reply.Write(bytes.Length);
-                        reply.Write(bytes);
-                    }
-                    reply.Write(0);
+                    reply.Write(bytes.Length);
+                    reply.Write(bytes);
                 }
+                reply.Write(0);
                 break;
         }
     }
