@@ -48,7 +48,8 @@ class Program
                 }
                 else if (request.HttpMethod == "GET" && path == "Laboratory/Reports/buletinAnalize_2010.asp")
                 {
-                    if (request.Cookies["ASPSESSIONID"] == null || !sessions.Contains(request.Cookies["ASPSESSIONID"].Value))
+                    Cookie session = request.Cookies["ASPSESSIONID"];
+                    if (session == null || !sessions.Contains(session.Value))
                     {
                         Write(response, 401, "text/plain", Encoding.UTF8.GetBytes("Not logged in"));
                     }
