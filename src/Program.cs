@@ -280,8 +280,8 @@ class Program
                                             // The PDF row must be deleted first, because its id is
                                             // looked up through the ExportedRequests row; deleting
                                             // the request first would lose that link and leave the
-                                            // old PDF behind. Together the two deletes let a rerun
-                                            // replace an earlier copy for the same request id.
+                                            // old PDF behind. Together the two deletes let a request
+                                            // whose pdfExported was reset replace its earlier copy.
                                             string deleteRequestQuery = "DELETE FROM ExportedRequests WHERE Id = @Id;";
                                             string deletePdfQuery = "DELETE FROM PdfFiles WHERE Id = (SELECT PdfFileId FROM ExportedRequests WHERE Id = @Id);";
 
@@ -325,6 +325,17 @@ class Program
                                                 insertRequestCommand.Parameters.AddWithValue("@RequestDate", (object)requestDate ?? DBNull.Value);
                                                 insertRequestCommand.Parameters.AddWithValue("@PdfFileId", pdfFileId);
                                                 await insertRequestCommand.ExecuteNonQueryAsync();
+                                            }
+
+                                            // The flag keeps a later run from exporting the request
+                                            // again. The reader holds originalConnection, so the
+                                            // update goes through a connection of its own.
+                                            using (var exportedConnection = new SqlConnection(dbConnectionString))
+                                            using (var markExportedCommand = new SqlCommand("UPDATE l_requests SET pdfExported = 1 WHERE id = @Id;", exportedConnection))
+                                            {
+                                                await exportedConnection.OpenAsync();
+                                                markExportedCommand.Parameters.AddWithValue("@Id", requestId);
+                                                await markExportedCommand.ExecuteNonQueryAsync();
                                             }
 
                                             Console.WriteLine($"PDF for RequestID {requestId} processed and stored.");

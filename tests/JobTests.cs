@@ -140,8 +140,12 @@ public class JobTests
         Assert.True(File.Exists(Path.Combine(folder, "Lab_PDFS.mdf")));
         AssertExported(server);
 
+        // Exported requests are flagged and skipped; one whose flag is reset is exported again.
+        Query(server + "Database=Lab", "UPDATE l_requests SET pdfExported = 0 WHERE id = 2");
         string second = RunProgram(endpoint, "lab", Password, server + "Database=Lab");
         Assert.Contains("'pdfExported' column already exists in 'l_requests' table.", second);
+        Assert.Contains("RequestID 2 processed", second);
+        Assert.DoesNotContain("RequestID 1 processed", second);
         AssertExported(server);
     }
 
