@@ -49,10 +49,10 @@ class Program
 
             // builder still names the source catalog here; sys.master_files is server-wide, so any
             // database works for this lookup.
-            using (SqlConnection masterConnection = new SqlConnection(builder.ToString()))
+            using (SqlConnection sourceConnection = new SqlConnection(builder.ToString()))
             {
-                await masterConnection.OpenAsync();
-                using (SqlCommand sourceFileCommand = new SqlCommand(sourceFileQuery, masterConnection))
+                await sourceConnection.OpenAsync();
+                using (SqlCommand sourceFileCommand = new SqlCommand(sourceFileQuery, sourceConnection))
                 {
                     sourceFileCommand.Parameters.AddWithValue("@DbName", originalDbName);
                     sourceFilePath = (string)await sourceFileCommand.ExecuteScalarAsync();
@@ -103,9 +103,9 @@ class Program
             builder.InitialCatalog = newDbName;
             string newDbConnectionString = builder.ToString();
 
-            using (SqlConnection masterConnection = new SqlConnection(newDbConnectionString))
+            using (SqlConnection newDbConnection = new SqlConnection(newDbConnectionString))
             {
-                await masterConnection.OpenAsync();
+                await newDbConnection.OpenAsync();
                 // The tables are only created when missing, and an existing table is never
                 // altered. ExportedRequests.Id holds the source request id, so there is at most
                 // one row per request.
@@ -135,15 +135,15 @@ class Program
                         );
                     END;";
 
-                using (SqlCommand createTableCommand = new SqlCommand(createTableQuery, masterConnection))
+                using (SqlCommand createTableCommand = new SqlCommand(createTableQuery, newDbConnection))
                 {
                     await createTableCommand.ExecuteNonQueryAsync();
                     Console.WriteLine("Tables created in the new database.");
                 }
 
                 // This reader stays open on the source connection for the whole loop, so that
-                // connection can't run other commands meanwhile; every write below goes through
-                // masterConnection, which is opened on the new database.
+                // connection can't run other commands meanwhile; the export rows below are written
+                // through newDbConnection.
                 using (SqlConnection originalConnection = new SqlConnection(dbConnectionString))
                 {
                     await originalConnection.OpenAsync();
@@ -285,13 +285,13 @@ class Program
                                             string deleteRequestQuery = "DELETE FROM ExportedRequests WHERE Id = @Id;";
                                             string deletePdfQuery = "DELETE FROM PdfFiles WHERE Id = (SELECT PdfFileId FROM ExportedRequests WHERE Id = @Id);";
 
-                                            using (var deletePdfCommand = new SqlCommand(deletePdfQuery, masterConnection))
+                                            using (var deletePdfCommand = new SqlCommand(deletePdfQuery, newDbConnection))
                                             {
                                                 deletePdfCommand.Parameters.AddWithValue("@Id", requestId);
                                                 await deletePdfCommand.ExecuteNonQueryAsync();
                                             }
 
-                                            using (var deleteRequestCommand = new SqlCommand(deleteRequestQuery, masterConnection))
+                                            using (var deleteRequestCommand = new SqlCommand(deleteRequestQuery, newDbConnection))
                                             {
                                                 deleteRequestCommand.Parameters.AddWithValue("@Id", requestId);
                                                 await deleteRequestCommand.ExecuteNonQueryAsync();
@@ -302,7 +302,7 @@ class Program
                                             string insertPdfQuery = "INSERT INTO PdfFiles (FileName, FileContent) OUTPUT INSERTED.Id VALUES (@FileName, @FileContent);";
                                             int pdfFileId;
 
-                                            using (var insertPdfCommand = new SqlCommand(insertPdfQuery, masterConnection))
+                                            using (var insertPdfCommand = new SqlCommand(insertPdfQuery, newDbConnection))
                                             {
                                                 insertPdfCommand.Parameters.AddWithValue("@FileName", pdfFileName);
                                                 insertPdfCommand.Parameters.AddWithValue("@FileContent", pdfBytes);
@@ -313,7 +313,7 @@ class Program
                 INSERT INTO ExportedRequests (Id, ReceptionNoteID, LastName, FirstName, BirthDate, Sex, ContractName, RequestDate, PdfFileId)
                 VALUES (@Id, @ReceptionNoteID, @LastName, @FirstName, @BirthDate, @Sex, @ContractName, @RequestDate, @PdfFileId);";
 
-                                            using (var insertRequestCommand = new SqlCommand(insertRequestQuery, masterConnection))
+                                            using (var insertRequestCommand = new SqlCommand(insertRequestQuery, newDbConnection))
                                             {
                                                 insertRequestCommand.Parameters.AddWithValue("@Id", requestId);
                                                 insertRequestCommand.Parameters.AddWithValue("@ReceptionNoteID", (object)receptionNoteId ?? DBNull.Value);
@@ -348,7 +348,7 @@ class Program
                                             {
                                                 Console.WriteLine("Performing validation download...");
                                                 string validationQuery = "SELECT TOP 1 FileContent FROM PdfFiles;";
-                                                using (var validationCommand = new SqlCommand(validationQuery, masterConnection))
+                                                using (var validationCommand = new SqlCommand(validationQuery, newDbConnection))
                                                 using (var pdfReader = await validationCommand.ExecuteReaderAsync())
                                                 {
                                                     if (await pdfReader.ReadAsync())
