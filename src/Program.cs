@@ -147,8 +147,7 @@ class Program
                 using (SqlConnection originalConnection = new SqlConnection(dbConnectionString))
                 {
                     await originalConnection.OpenAsync();
-                    var dbName = originalConnection.Database;
-                    Console.WriteLine($"Connected to database: {dbName}");
+                    Console.WriteLine($"Connected to database: {originalConnection.Database}");
 
                     // The export query filters on pdfExported, so the column has to exist before
                     // it runs. Adding it as NOT NULL DEFAULT 0 sets every existing row to 0.
@@ -364,8 +363,6 @@ class Program
                                             // Only stored PDFs are counted.
                                             insertCount++;
                                         }
-
-                                        pdfBytes = null;
                                     }
                                     else
                                     {
