@@ -231,13 +231,13 @@ class Program
                                     // The id column is read without a null check, so lr.id must be
                                     // a non-null int.
                                     int requestId = reader.GetInt32(0);
-                                    int? receptionNoteId = reader.IsDBNull(1) ? (int?)null : reader.GetInt32(1);
+                                    int? receptionNoteId = reader.IsDBNull(1) ? null : reader.GetInt32(1);
                                     string lastName = reader.IsDBNull(2) ? null : reader.GetString(2);
                                     string firstName = reader.IsDBNull(3) ? null : reader.GetString(3);
-                                    DateTime? birthDate = reader.IsDBNull(4) ? (DateTime?)null : reader.GetDateTime(4);
-                                    bool? sex = reader.IsDBNull(5) ? (bool?)null : reader.GetBoolean(5);
+                                    DateTime? birthDate = reader.IsDBNull(4) ? null : reader.GetDateTime(4);
+                                    bool? sex = reader.IsDBNull(5) ? null : reader.GetBoolean(5);
                                     string contractName = reader.IsDBNull(6) ? null : reader.GetString(6);
-                                    DateTime? requestDate = reader.IsDBNull(7) ? (DateTime?)null : reader.GetDateTime(7);
+                                    DateTime? requestDate = reader.IsDBNull(7) ? null : reader.GetDateTime(7);
 
                                     string pdfUrl = $"Laboratory/Reports/buletinAnalize_2010.asp?RequestID={requestId}&bPrint=true&strFormat=PDF&conversionDelay=1&saveToDisk=1";
                                     var pdfResponse = await client.GetAsync(pdfUrl);
